@@ -1,0 +1,106 @@
+using Get.Common.Cache;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using LormeDor.Front.SevenRooms.Api.Models;
+using Resto.Front.Api;
+
+namespace LormeDor.Front.SevenRooms.Cache
+{
+    public class InProcessReservesCache
+    {
+        private static readonly string _source = nameof(ProcessedReservesCache);
+
+        /// <summary>
+        /// Keyed by banquet id; the value holds the site reserve id and the time it was recorded.
+        /// </summary>
+        public static readonly LiteDatabaseCollection<Guid, KeyValuePair<string, DateTime>> ProcessedReservesCache =
+            SevenRoomsPlugin.Db.CreateNewCollection<Guid, KeyValuePair<string, DateTime>>("processedReservesCache");
+
+        public static void AddReserveBySevenRoomsReserveId(string reserveIdFromSiteId)
+        {
+            // With no entry for this site id, the key is Guid.Empty, so unknown reserves all share
+            // that one entry.
+            var res = ProcessedReservesCache.GetAll().FirstOrDefault(c => c.Value.Key == reserveIdFromSiteId).Key;
+            ProcessedReservesCache.AddOrUpdate(res, new KeyValuePair<string, DateTime>(reserveIdFromSiteId, DateTime.Now));
+            PluginLogger.VerboseLogInfo(_source, $"Reserve id from site '{reserveIdFromSiteId}' added to processed reserves cache file.");
+        }
+
+        public static void RemoveOldData()
+        {
+            try
+            {
+                if (ProcessedReservesCache == null && ProcessedReservesCache.Count <= 1) return;
+                // Entries recorded more than 15 days ago are removed.
+                var listToDelete = ProcessedReservesCache.GetAll().Where(x => x.Value.Value.AddDays(15) < DateTime.Now);
+                if (listToDelete == null) return;
+                foreach (var item in listToDelete)
+                {
+                    ProcessedReservesCache.Remove(item.Key);
+                }
+            }
+            catch (Exception ex)
+            {
+                // Cleanup failures are logged and swallowed so they do not stop the caller.
+                PluginContext.Log.Error($"{ex}");
+            }
+        }
+
+        /// <summary>
+        /// Keeps the reserves whose ids ContainsKey does not report as in processing, preserving
+        /// input order.
+        /// </summary>
+        public static List<ReserveFromSite> GetWhithoutInProcessingReserves(List<ReserveFromSite> activeReservesFromSite)
+        {
+            PluginLogger.GetInMethod(_source, nameof(GetWhithoutInProcessingReserves));
+            var reservesWhithoutInProcessing = new List<ReserveFromSite>();
+            foreach (var activeReserves in activeReservesFromSite)
+            {
+                if (!ContainsKey(activeReserves.Id))
+                {
+                    reservesWhithoutInProcessing.Add(activeReserves);
+                }
+            }
+
+            PluginLogger.OutFromMethod(_source, nameof(GetWhithoutInProcessingReserves));
+            return reservesWhithoutInProcessing;
+        }
+
+        /// <summary>
+        /// Complement of GetWhithoutInProcessingReserves over the same input.
+        /// </summary>
+        public static List<ReserveFromSite> GetInProcessingReserves(List<ReserveFromSite> activeReservesFromSite)
+        {
+            PluginLogger.GetInMethod(_source, nameof(GetInProcessingReserves));
+
+            var inProcessingReserves = new List<ReserveFromSite>();
+            foreach (var activeReserves in activeReservesFromSite)
+            {
+                if (ContainsKey(activeReserves.Id))
+                {
+                    inProcessingReserves.Add(activeReserves);
+                }
+            }
+
+            PluginLogger.OutFromMethod(_source, nameof(GetInProcessingReserves));
+            return inProcessingReserves;
+        }
+
+        public static void RemoveBySevenRoomsResrveId(string processedResrveFromSiteId)
+        {
+            if (!ContainsKey(processedResrveFromSiteId))
+                return;
+
+            // Removes only the first entry for this site id.
+            var iikoBanquetId = ProcessedReservesCache.GetAll().FirstOrDefault(c => c.Value.Key == processedResrveFromSiteId).Key;
+            ProcessedReservesCache.Remove(iikoBanquetId);
+        }
+
+        public static bool ContainsKey(string processedResrveFromSiteId)
+        {
+            var resultKey = ProcessedReservesCache.GetAllEntities().FirstOrDefault(c => c.Key == processedResrveFromSiteId).Key;
+            return resultKey != null;
+        }
+    }
+}
