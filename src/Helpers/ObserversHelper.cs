@@ -10,8 +10,8 @@ namespace LormeDor.Front.SevenRooms.Helpers
 
         private static bool _observersRunning =>
             BaseObserver.Current?.IsRunning == true ||
-            StateChangeObserver.Current?.IsRunning == true ||
-            TableObserver.Current?.IsRunning == true;
+            OrderChangesObserver.Current?.IsRunning == true ||
+            BanquetChangesObserver.Current?.IsRunning == true;
 
         /// <summary>
         /// Blocks the calling thread, polling every five seconds, until none of the three observers

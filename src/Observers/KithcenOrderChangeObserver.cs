@@ -5,7 +5,6 @@ namespace LormeDor.Front.SevenRooms.Observers
     using Api;
     using Api.Models;
     using Cache;
-    using Cache.Interfaces;
     using Helpers;
     using Resto.Front.Api;
     using Resto.Front.Api.Data.Common;
