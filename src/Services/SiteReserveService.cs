@@ -332,7 +332,8 @@ namespace LormeDor.Front.SevenRooms.Services
                 {
                     var iikoBanquet = SevenRoomsPlugin.ReservesFromSevenRooms.TryGetValue(reserveFromSite.Id,
                         out var iikoBanquetId)
-                        ? PluginContext.Operations.TryGetReserveById(iikoBanquetId)
+                        // The map loaded at start (GetBanquetFromIiko) holds the id of the banquet's order.
+                        ? PluginContext.Operations.TryGetReserveById(iikoBanquetId) ?? PluginContext.Operations.GetReserves().FirstOrDefault(r => r.Order?.Id == iikoBanquetId)
                         : null;
                     if (iikoBanquet != null) // Update banquet
                     {

@@ -100,11 +100,14 @@ public class SevenRoomsApiServer
 
     static IResult Reply(int status, JsonNode data = null, string msg = null)
     {
+        // Errors are written in the spaced form {"status": 401, "msg": "..."}, the shape whose "msg" the plug-in shows.
+        if (msg != null) return Results.Text(ErrorBody(status, msg), "application/json", statusCode: status);
         var body = new JsonObject { ["status"] = status };
-        if (msg != null) body["msg"] = msg;
         if (data != null) body["data"] = data;
         return Results.Text(body.ToJsonString(JsonOut), "application/json", statusCode: status);
     }
+
+    static string ErrorBody(int status, string msg) => $"{{\"status\": {status}, \"msg\": \"{msg}\"}}";
 
     static IResult NotFound() => Reply(404, msg: "Reservation not found");
 
@@ -117,7 +120,7 @@ public class SevenRoomsApiServer
             {
                 ctx.Response.StatusCode = 401;
                 ctx.Response.ContentType = "application/json";
-                await ctx.Response.WriteAsync("{\"status\":401,\"msg\":\"Missing, unknown or expired token\"}");
+                await ctx.Response.WriteAsync(ErrorBody(401, "Missing, unknown or expired token"));
             }
             else await next();
             Console.WriteLine($"{ctx.Request.Method} {ctx.Request.Path}{ctx.Request.QueryString} -> {ctx.Response.StatusCode}");
