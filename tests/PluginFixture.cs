@@ -34,21 +34,14 @@ namespace LormeDor.Front.SevenRooms.Tests
             var dataDirectory = Directory.CreateTempSubdirectory("sevenrooms-tests").FullName;
             Host = FrontHost.Start(dataDirectory, AppContext.BaseDirectory);
             Host.Quiet = true;
-            Host.AddSection("Main Hall", Enumerable.Range(1, 20).ToArray());
+            Host.AddSection("Main Hall", Enumerable.Range(1, 24).ToArray());
             Manager = Host.AddUser("Manager", "1111");
             Host.AddUser("Anna", "2222");
             Host.AddPaymentType("Cash");
             Host.AddPaymentType("SevenRooms prepayment");
 
             // The POS already holds a banquet for R1 (2 guests) when the plug-in starts.
-            var credentials = Host.AuthenticateByPin("1111");
-            var banquet = Host.CreateBanquet(DateTime.Today.AddDays(1).AddHours(19), null, new[] { Host.Table(3) }, credentials);
-            var session = Host.CreateEditSession();
-            var order = session.CreateOrder(banquet.Tables, null);
-            session.BindReserveToOrder(banquet, order);
-            session.ChangeReserveGuestsCount(2, banquet);
-            session.AddOrderExternalData("SiteReserveId", "R1", false, order);
-            ExistingR1Order = Host.SubmitChanges(credentials, session).Get(order).Id;
+            ExistingR1Order = CreateBanquet(3, "R1").BoundOrder.Id;
 
             ConfigFile = Path.Combine(dataDirectory, "plugin.config");
             AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE", ConfigFile);
@@ -56,6 +49,23 @@ namespace LormeDor.Front.SevenRooms.Tests
             Plugin = new SevenRoomsPlugin();
             for (var i = 0; i < 300 && !Host.LogLines.Any(l => l.Contains("SyncReserves done.")); i++)
                 Thread.Sleep(100);
+        }
+
+        /// <summary>
+        /// A banquet with its order, made by a POS user.
+        /// </summary>
+        public Reserve CreateBanquet(int table, string siteReserveId = null)
+        {
+            var credentials = Host.AuthenticateByPin("1111");
+            var banquet = Host.CreateBanquet(DateTime.Today.AddDays(1).AddHours(19), null, new[] { Host.Table(table) }, credentials);
+            var session = Host.CreateEditSession();
+            var order = session.CreateOrder(banquet.Tables, null);
+            session.BindReserveToOrder(banquet, order);
+            session.ChangeReserveGuestsCount(2, banquet);
+            if (siteReserveId != null)
+                session.AddOrderExternalData("SiteReserveId", siteReserveId, false, order);
+            Host.SubmitChanges(credentials, session);
+            return (Reserve)banquet;
         }
 
         public FrontHost Host { get; }

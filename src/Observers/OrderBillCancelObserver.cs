@@ -48,7 +48,9 @@ namespace LormeDor.Front.SevenRooms.Observers
 
                 // Orders without a cached site reserve are not linked to the booking service, so
                 // they are logged and ignored.
-                var reserveFromCache = Cache.SiteReserveCache.GetByOrderId(order.Id);
+                // An order made for a reserve (CreateReserveOnOrder) has its site reserve id in the table-order cache.
+                var reserveFromCache = Cache.SiteReserveCache.GetByOrderId(order.Id)
+                    ?? (Services.BanquetService.TableOrderCache.TryGetById(order.Id, out var orderReserveId) ? new Cache.ReserveCacheItem { SiteReserveId = orderReserveId } : null);
 
                 if (reserveFromCache == null)
                 {

@@ -212,8 +212,8 @@ namespace Resto.Front.Api.StandIn
                 throw new InvalidOperationException($"Order {hostOrder.Number} has no printed bill.");
             hostOrder.Status = OrderStatus.New;
             Print($"bill cancelled for order {hostOrder.Number}");
-            _orderBillCancelled.OnNext((hostOrder, user));
             RaiseChanged(hostOrder);
+            _orderBillCancelled.OnNext((hostOrder, user));
         }
 
         /// <summary>
@@ -236,9 +236,9 @@ namespace Resto.Front.Api.StandIn
                     hostOrder.Reserve.Status = ReserveStatus.Closed;
             }
             Print($"order {hostOrder.Number} paid and closed");
-            RaiseChanged(hostOrder);
             if (hostOrder.Reserve != null)
                 RaiseChanged(hostOrder.Reserve);
+            RaiseChanged(hostOrder);
         }
 
         public void DeleteOrder(IOrder order)
