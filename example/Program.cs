@@ -25,7 +25,7 @@ AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE", Path.Combine(pluginDirectory,
 using (var plugin = new SevenRoomsPlugin())
 {
     var waitUntil = DateTime.Now.AddSeconds(30);
-    while (!host.LogLines.Any(l => l.Contains("SyncReserves done.")) && host.ErrorMessages.Count == 0 && DateTime.Now < waitUntil)
+    while (!host.LogLines.ToArray().Any(l => l.Contains("SyncReserves done.")) && host.ErrorMessages.Count == 0 && DateTime.Now < waitUntil)
         Thread.Sleep(200);
 
     Console.WriteLine();

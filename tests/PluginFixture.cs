@@ -47,7 +47,7 @@ namespace LormeDor.Front.SevenRooms.Tests
             AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE", ConfigFile);
             WriteConfig(("ServerAddress", $"http://127.0.0.1:{port}/"), ("IntervalSyncSec", "3600"));
             Plugin = new SevenRoomsPlugin();
-            for (var i = 0; i < 300 && !Host.LogLines.Any(l => l.Contains("SyncReserves done.")); i++)
+            for (var i = 0; i < 300 && !Host.LogLines.ToArray().Any(l => l.Contains("SyncReserves done.")); i++)
                 Thread.Sleep(100);
         }
 
