@@ -147,6 +147,8 @@ namespace LormeDor.Front.SevenRooms.Tests
                 _f.Host.PressOrderButton("Send order info", closed);
                 _f.Host.AddProduct(closed, "Wine", 12);
                 Assert.Equal("Wine", _f.Api.GetBasket(closed.Number.ToString())["items"][0]["name"].ToString());
+                _f.Host.MoveOrder(closed, 12, 24);
+                Assert.Equal("[\"12\",\"24\"]", _f.Api.GetReservation("R15")["table_numbers"].ToJsonString());
                 _f.Host.PayAndClose(closed, "Cash");
                 Assert.Equal("COMPLETE", _f.Field("R15", "status"));
                 Assert.False(TableMonitoringHelper.Current.Contains("12"));
