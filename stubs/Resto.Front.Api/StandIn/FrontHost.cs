@@ -111,13 +111,9 @@ namespace Resto.Front.Api.StandIn
 
         public Order OpenOrder(params int[] tableNumbers)
         {
-            var order = new Order();
+            Order order;
             lock (_lock)
-            {
-                order.Number = ++_lastOrderNumber;
-                order.TableList.AddRange(tableNumbers.Select(Table));
-                Orders.Add(order);
-            }
+                order = CreateOrder(Guid.NewGuid(), tableNumbers.Select(Table));
             RaiseChanged(order);
             return order;
         }
@@ -443,16 +439,18 @@ namespace Resto.Front.Api.StandIn
         public void ChangeOrderOriginName(string originName, IOrder order, ICredentials credentials)
         {
             Check(credentials);
-            Find(order).OriginName = originName;
-            RaiseChanged(Find(order));
+            var hostOrder = Find(order);
+            hostOrder.OriginName = originName;
+            RaiseChanged(hostOrder);
         }
 
         public void AddOrderExternalData(string key, string value, bool isPublic, IOrder order, ICredentials credentials)
         {
             Check(credentials);
+            var hostOrder = Find(order);
             lock (_lock)
-                Find(order).ExternalData[key] = value;
-            RaiseChanged(Find(order));
+                hostOrder.ExternalData[key] = value;
+            RaiseChanged(hostOrder);
         }
 
         public void AddExternalPaymentItem(decimal sum, bool isProcessedExternally, object paymentAdditionalData, object paymentItemAdditionalData,
