@@ -58,14 +58,14 @@ namespace LormeDor.Front.SevenRooms.Tests
             burger.Modifiers[1].Deleted = true;
             _f.Host.AddProduct(order, "Removed", 99).Deleted = true;
             _f.Host.AddService(order, "Service charge", 5, 10);
-            _f.Host.AddCompound(order, "Pizza", 12, null, "Big", new[] { ("Olives", 1m) }, ("Half cheese", 2m));
+            _f.Host.AddCompound(order, "Pizza", 12, null, "Big", new[] { ("Olives", 1m) }, ("Half cheese", 2m), ("Anchovies", 3m)).Common[1].Deleted = true;
             _f.Host.AddDonation(order, 3);
 
             var basket = new Basket(order);
 
-            Assert.Equal(new[] { ("Pizza (Half cheese, Big, Olives)", 1m, 14m), ("Service charge", 1m, 5m), ("Burger (Cheese, Large)", 2m, 13.5m) },
+            Assert.Equal(new[] { ("Pizza (Half cheese, Big, Olives)", 1m, 14m), ("Service charge", 1m, 5m), ("Burger (Cheese, Large)", 2m, 11.5m) },
                 basket.Items.Select(i => (i.Name, i.Quantity, i.Price)));
-            Assert.Equal((3.2m, 3m, "22,23", order.Number.ToString()), (basket.Tax, basket.Tips, basket.TableNo, basket.CheckNumber));
+            Assert.Equal((2.8m, 3m, "22,23", order.Number.ToString()), (basket.Tax, basket.Tips, basket.TableNo, basket.CheckNumber));
         }
 
         [Fact]

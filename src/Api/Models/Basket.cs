@@ -73,9 +73,8 @@ namespace LormeDor.Front.SevenRooms.Api.Models
                     itemName = $"{itemName} ({string.Join(", ", modifiers)})";
                 }
 
-                // Cost includes all common modifiers, deleted ones too, while the name lists only
-                // undeleted ones.
-                var cost = compoundItem.CommonModifiers.Sum(s => s.Cost) + compoundItem.PrimaryComponent.Cost;
+                // Cost includes the undeleted common modifiers, the same ones that the name lists.
+                var cost = compoundItem.CommonModifiers.Where(a => a.Deleted == false).Sum(s => s.Cost) + compoundItem.PrimaryComponent.Cost;
                 // Tax uses the primary component's rate for the whole cost, modifiers included.
                 var itemTax = CalculateTax(compoundItem.PrimaryComponent.TaxPercent, cost);
                 tax += itemTax;
@@ -115,9 +114,8 @@ namespace LormeDor.Front.SevenRooms.Api.Models
                     itemName = $"{itemName} ({string.Join(", ", modifiers)})";
                 }
 
-                // As with compound items, the cost sums every assigned modifier, whether deleted
-                // or not.
-                var cost = item.AssignedModifiers.Sum(s => s.Cost) + item.Cost;
+                // As with compound items, the cost sums the undeleted assigned modifiers.
+                var cost = item.AssignedModifiers.Where(a => a.Deleted == false).Sum(s => s.Cost) + item.Cost;
                 var itemTax = CalculateTax(item.TaxPercent, cost);
                 tax += itemTax;
                 _resultItems.Add(
