@@ -77,9 +77,14 @@ namespace LormeDor.Front.SevenRooms.Tests
         public void Job05_MenuSync_CreatesNewReserveAndDateWindowSyncCancelsIt()
         {
             _f.PutReservation("R10", "BOOKED", "\"15\"");
-            _f.Sync();
+            var changedDuringSync = false;
+            using (_f.Host.ReserveChanged.Subscribe(_ => { if (!changedDuringSync) { changedDuringSync = true; _f.PutReservation("R25", "BOOKED", "\"4\""); } }))
+                _f.Sync();
             Assert.Equal(ReserveStatus.New, _f.BanquetOf("R10").Status);
             Assert.Contains(_f.Host.LogLines, l => l.Contains("updated_since="));
+            // R25 changed on the site while that sync ran, so the next sync asks for it.
+            _f.Sync();
+            Assert.Equal(4, _f.BanquetOf("R25").TableList.Single().Number);
 
             _f.PutReservation("R10", "CANCELED", "\"15\"");
             _f.Host.PressPluginButton("Sync. SevenRooms without link to last update time");
@@ -88,12 +93,18 @@ namespace LormeDor.Front.SevenRooms.Tests
         }
 
         [Fact]
-        public void Job06_Reprocess_ProcessesReservesStillMarkedInProcess()
+        public void Job06_Reprocess_ProcessesReservesThatFailedInAnEarlierSync()
         {
-            _f.PutReservation("R17", "CONFIRMED", "\"16\"");
-            InProcessReservesCache.AddReserveBySevenRoomsReserveId("R17");
+            _f.PutReservation("R17", "CONFIRMED", "\"25\"");
+            _f.PutReservation("R24", "CONFIRMED", "\"16\"");
+            _f.Sync();
+            Assert.True(InProcessReservesCache.ContainsKey("R17"));
+            Assert.False(InProcessReservesCache.ContainsKey("R24"));
+
+            // Table 25 is added in the POS; R17 has not changed on the site since.
+            _f.Host.Sections[0].TableList.Add(new Resto.Front.Api.StandIn.Table { Number = 25, Name = "Table 25" });
             _f.Host.PressPluginButton("Re-process of erroneous reserves SevenRooms");
-            Assert.Equal(16, _f.BanquetOf("R17").TableList.Single().Number);
+            Assert.Equal(25, _f.BanquetOf("R17").TableList.Single().Number);
             Assert.False(InProcessReservesCache.ContainsKey("R17"));
         }
 

@@ -20,10 +20,9 @@ namespace LormeDor.Front.SevenRooms.Cache
 
         public static void AddReserveBySevenRoomsReserveId(string reserveIdFromSiteId)
         {
-            // With no entry for this site id, the key is Guid.Empty, so unknown reserves all share
-            // that one entry.
+            // With no entry for this site id, a new key is made, so each reserve keeps its own entry.
             var res = ProcessedReservesCache.GetAll().FirstOrDefault(c => c.Value.Key == reserveIdFromSiteId).Key;
-            ProcessedReservesCache.AddOrUpdate(res, new KeyValuePair<string, DateTime>(reserveIdFromSiteId, DateTime.Now));
+            ProcessedReservesCache.AddOrUpdate(res == Guid.Empty ? Guid.NewGuid() : res, new KeyValuePair<string, DateTime>(reserveIdFromSiteId, DateTime.Now));
             PluginLogger.VerboseLogInfo(_source, $"Reserve id from site '{reserveIdFromSiteId}' added to processed reserves cache file.");
         }
 

@@ -60,7 +60,9 @@ namespace LormeDor.Front.SevenRooms.Services
                     ObserversHelper.WaitIfObserversRunning();
 
                     PluginLogger.LogInfo(_source, "Re-process of erroneous reserves ...");
-                    var activeReservesFromSite = ApiClient.Current.GetReserves(false);
+                    // The date window, not the last update time: a reserve that failed earlier may
+                    // not have changed on the site since.
+                    var activeReservesFromSite = ApiClient.Current.GetReserves(true);
                     // Re-processing covers both not-yet-started and started reserves, unlike a
                     // normal sync with CreateReserveOnOrder on, which takes only active ones.
                     var activeReserves = activeReservesFromSite?.Where(reserve =>
@@ -104,6 +106,7 @@ namespace LormeDor.Front.SevenRooms.Services
                     ObserversHelper.WaitIfObserversRunning();
 
                     PluginLogger.LogInfo(_source, "SyncReserves started...");
+                    var syncStartTime = DateTime.Now;
                     // Without ignoreLastUpdateTime the request is limited by the stored last
                     // update time, so only changes since the previous sync come back.
                     var reservesFromSite = ApiClient.Current.GetReserves(ignoreLastUpdateTime);
@@ -127,9 +130,10 @@ namespace LormeDor.Front.SevenRooms.Services
                         CheckResereves(reservesFromSite);
                     }
 
-                    // Stamped only after all checks succeed; if anything throws, the next sync
-                    // asks again from the previous time and nothing is skipped.
-                    LastUpdateCache.AddOrUpdate(DateTime.Now);
+                    // Stamped with the time before the request, and only after all checks succeed;
+                    // if anything throws, the next sync asks again from the previous time, and a
+                    // change made on the site during this sync is asked for next time.
+                    LastUpdateCache.AddOrUpdate(syncStartTime);
 
                     PluginLogger.LogInfo(_source, "SyncReserves done.");
                 }
@@ -288,8 +292,8 @@ namespace LormeDor.Front.SevenRooms.Services
                     if (!isReprocess)
                         InProcessReservesCache.AddReserveBySevenRoomsReserveId(reserve.Id);
 
-                    ProcessSingleActiveReserve(reserve);
-                    InProcessReservesCache.RemoveBySevenRoomsResrveId(reserve.Id);
+                    if (ProcessSingleActiveReserve(reserve))
+                        InProcessReservesCache.RemoveBySevenRoomsResrveId(reserve.Id);
                 }
                 PluginLogger.LogInfo(_source, $"{processingLabel} active reserves done.");
             }
@@ -299,13 +303,13 @@ namespace LormeDor.Front.SevenRooms.Services
             }
         }
 
-        private void ProcessSingleActiveReserve(ReserveFromSite reserveFromSite)
+        private bool ProcessSingleActiveReserve(ReserveFromSite reserveFromSite)
         {
             try
             {
                 // Reserves set aside in the temporary cache are skipped outright.
                 if (NotTrackReserveTemporaryCache.Current.Contains(reserveFromSite.Id))
-                    return;
+                    return true;
 
                 var logInfo = $"Processing active reserve: '{reserveFromSite.ReferenceCode}', " +
                     $"'{reserveFromSite.Date + (reserveFromSite.ArrivalTime?.TimeOfDay ?? TimeSpan.FromHours(15))}', " +
@@ -368,13 +372,15 @@ namespace LormeDor.Front.SevenRooms.Services
 
                     PluginLogger.LogInfo(_source, $"Reserve '{reserveFromSite.ReferenceCode} processed.");
                 }
+                return true;
             }
             catch (Exception exp)
             {
-                // Logged and swallowed so one bad reserve does not stop the rest of the batch; its
-                // in-process marker is still cleared by the caller.
+                // Logged and swallowed so one bad reserve does not stop the rest of the batch; false
+                // keeps its in-process marker for ReProcessErroneousReserves.
                 PluginLogger.LogError($"{exp}");
                 // Do not expose these exceptions to the user level
+                return false;
             }
         }
 
