@@ -45,10 +45,12 @@ namespace LormeDor.Front.SevenRooms.Tests
         {
             using (_f.Mode(createReserveOnOrder: true))
             {
-                _f.PutReservation("R11", "CONFIRMED", "\"13\"", ",\"served_by\":\"anna\",\"prepayment_total\":30");
+                // Ben's session opens after the plug-in has started.
+                _f.Host.AddUser("Ben", "3333");
+                _f.PutReservation("R11", "CONFIRMED", "\"13\"", ",\"served_by\":\"ben\",\"prepayment_total\":30");
                 _f.Sync();
                 var order = _f.OrderOf("R11");
-                Assert.Equal((13, "Anna", "REF-R11", "Test R11", 3), (order.TableList.Single().Number, order.Waiter.Name, order.OriginName, order.Guests.Single(), order.EstimatedGuestsCount));
+                Assert.Equal((13, "Ben", "REF-R11", "Test R11", 3), (order.TableList.Single().Number, order.Waiter.Name, order.OriginName, order.Guests.Single(), order.EstimatedGuestsCount));
                 Assert.Equal(30m, order.PaymentList.Single(p => p.Type.Name == "SevenRooms prepayment").Sum);
 
                 _f.PutReservation("R11", "ARRIVED", "\"14\"");

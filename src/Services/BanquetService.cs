@@ -184,9 +184,8 @@ namespace LormeDor.Front.SevenRooms.Services
         /// </summary>
         private static bool MatchUserFromReserve(ReserveFromSite reserveFromSite, out IUser user)
         {
-            // Matching is by name, case-insensitive, and only among users with an open session in
-            // the list read at startup.
-            var isUserFromReserveExist = _users.Where(u => u.IsSessionOpen)
+            // Matching is by name, case-insensitive, and only among users with an open session now.
+            var isUserFromReserveExist = PluginContext.Operations.GetUsers().Where(u => u.IsSessionOpen)
                 .Any(u => u.Name.Equals(reserveFromSite.ServedBy, StringComparison.OrdinalIgnoreCase));
             if (isUserFromReserveExist)
             {
@@ -303,12 +302,10 @@ namespace LormeDor.Front.SevenRooms.Services
                     editSession.ChangeReserveEstimatedStartTime(estimatedStartTime, banquet);
                 }
 
-                // The raw site duration is compared here, not the value adjusted by
-                // CorrectionDate, so a duration raised to the 15-minute floor is not the one
-                // written.
-                if (TimeSpan.FromMinutes(reserveFromSR.Duration ?? 2) != banquet.Duration)
+                // The duration adjusted by CorrectionDate is compared and written, as on creation.
+                if (TimeSpan.FromMinutes(duration) != banquet.Duration)
                 {
-                    editSession.ChangeReserveDuration(TimeSpan.FromMinutes(reserveFromSR.Duration ?? 2), banquet);
+                    editSession.ChangeReserveDuration(TimeSpan.FromMinutes(duration), banquet);
                 }
 
                 if (reserveFromSR.Notes != banquet.Comment)
@@ -527,7 +524,7 @@ namespace LormeDor.Front.SevenRooms.Services
 
                 var iikoTable = iikoTables.FirstOrDefault(t => t.Number == tableNumberInt);
                 // Once a missing table number is cached, later lookups for it skip the exception
-                // and add a null entry to the result list.
+                // and the table.
                 if (iikoTable == null && _cacheTables.Contains(siteTableNumber) == false)
                 {
                     _cacheTables.Add(siteTableNumber);
@@ -536,7 +533,8 @@ namespace LormeDor.Front.SevenRooms.Services
                     throw new UserException(message);
                 }
 
-                resultTables.Add(iikoTable);
+                if (iikoTable != null)
+                    resultTables.Add(iikoTable);
             }
             PluginLogger.OutFromMethod(_source, "ProcessTables");
         }
