@@ -234,11 +234,11 @@ namespace LormeDor.Front.SevenRooms.Api
                 return;
             }
 
-            // A null result, possible in SimpleMode, throws on the status check below.
             var reserveOnSite = Current.GetReserve(reserveId);
 
-            // Course updates are not sent for reserves that are already cancelled or complete.
-            if (reserveOnSite.Status == SiteReserveStatuses.CANCELED || reserveOnSite.Status == SiteReserveStatuses.COMPLETE)
+            // Course updates are not sent for reserves that are not found (null in SimpleMode) or
+            // are already cancelled or complete.
+            if (reserveOnSite == null || reserveOnSite.Status == SiteReserveStatuses.CANCELED || reserveOnSite.Status == SiteReserveStatuses.COMPLETE)
                 return;
 
             // The course value is sent in the "status" field, the same field that UpdateReserve

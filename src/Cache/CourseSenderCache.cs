@@ -55,9 +55,8 @@ namespace LormeDor.Front.SevenRooms.Cache
             {
                 var courseSender = courseSendersCacheItem.CourseSenders.FirstOrDefault(x => x.Course == item.Course);
 
-                // An entry for the same course that is not equal to item does not stop the add, so
-                // a course can end up listed twice.
-                if (courseSender != null && courseSender == item)
+                // An entry for the same course stops the add, so a course is listed once.
+                if (courseSender != null)
                 {
                    PluginLogger.VerboseLogInfo(_source, $"CourseCacheItem'{item}' already exists in cache.");
                    PluginLogger.OutFromMethod(_source, nameof(AddOrUpdateCourse));

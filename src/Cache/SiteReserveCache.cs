@@ -49,9 +49,8 @@ namespace LormeDor.Front.SevenRooms.Cache
             // If no item exists for the banquet, reserveId is null and the item is saved under a
             // null site reserve id.
             var reserveId = GetSevemRoomsReserveIdByBanquetId(banquetId);
-            // Throws NullReferenceException when the banquet is not in the cache, because
-            // GetByBanquetId returns null then.
-            itemFromCache.IikoOrderId = orderId;
+            if (itemFromCache != null)
+                itemFromCache.IikoOrderId = orderId;
 
             AddOrUpdateReserve(reserveId, banquetId, orderId);
             PluginLogger.VerboseLogInfo(_source, $"Order '{orderId}' added to cache file for banquet '{banquetId}'.");

@@ -169,7 +169,7 @@ namespace LormeDor.Front.SevenRooms.Observers
             // ARRIVED is sent only while no courses have been sent for the order and the site has
             // not already finished or cancelled the reserve, so a final site status is never moved
             // back.
-            if (banquet.Status == ReserveStatus.Started && Cache.CourseSenderCache.IsEmpty(banquet.Order.Id) 
+            if (banquet.Status == ReserveStatus.Started && (banquet.Order == null || Cache.CourseSenderCache.IsEmpty(banquet.Order.Id))
                 && reserveFromSite.Status != Api.Models.SiteReserveStatuses.COMPLETE 
                 && reserveFromSite.Status != Api.Models.SiteReserveStatuses.CANCELED)
             {
@@ -195,7 +195,10 @@ namespace LormeDor.Front.SevenRooms.Observers
                     // later events for this reserve find nothing and stop.
                     Cache.SiteReserveCache.RemoveByReserveId(reserveId);
 
-                    Cache.CourseSenderCache.Remove(banquet.Order.Id);
+                    if (banquet.Order != null)
+                    {
+                        Cache.CourseSenderCache.Remove(banquet.Order.Id);
+                    }
 
                     SevenRoomsPlugin.ReservesFromSevenRooms.Remove(reserveId);
                 }
@@ -232,7 +235,7 @@ namespace LormeDor.Front.SevenRooms.Observers
             PluginLogger.VerboseLogInfo(_source, $"Updating reserve status on site for banquet id {banquet.Id} order number {banquet.Order?.Number}...");
 
             // In simple mode a started banquet is only logged; ARRIVED is not sent from here.
-            if (banquet.Status == ReserveStatus.Started && Cache.CourseSenderCache.IsEmpty(banquet.Order.Id))
+            if (banquet.Status == ReserveStatus.Started && (banquet.Order == null || Cache.CourseSenderCache.IsEmpty(banquet.Order.Id)))
             {
                 PluginLogger.VerboseLogInfo(_source, $"Banquet {banquet.Id} order number {banquet.Order?.Number} in status STARTED, trying to update in seven rooms...");
             }
@@ -244,11 +247,9 @@ namespace LormeDor.Front.SevenRooms.Observers
                     if (reserveFromSite.Status != Api.Models.SiteReserveStatuses.COMPLETE && reserveFromSite.Status != Api.Models.SiteReserveStatuses.CANCELED)
                     {
                         Api.ApiClient.Current.UpdateReserve(reserveId, PluginSettings.Current.MakeLeft
-                        ? Api.Models.SiteReserveStatuses.LEFT : Api.Models.SiteReserveStatuses.COMPLETE, banquet.Order.Number);
+                        ? Api.Models.SiteReserveStatuses.LEFT : Api.Models.SiteReserveStatuses.COMPLETE, banquet.Order?.Number);
                     }
 
-                    // The order is checked here, but the status update just above already reads
-                    // banquet.Order.Number.
                     if (banquet.Order != null)
                     {
                         Cache.CourseSenderCache.Remove(banquet.Order.Id);

@@ -83,6 +83,10 @@ namespace LormeDor.Front.SevenRooms.Observers
             {
                 PluginLogger.LogError($"{exp}");
             }
+            finally
+            {
+                IsRunning = false;
+            }
         }
 
         public void UpdateCourse(IKitchenOrder kitchenOrder, string reserveId)
