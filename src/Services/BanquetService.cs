@@ -60,10 +60,6 @@ namespace LormeDor.Front.SevenRooms.Services
         public static LiteDatabaseCollection<Guid, string> NotTrakingOrderCache =
             SevenRoomsPlugin.Db.CreateNewCollection<Guid, string>("NotTrakingOrderCache");
         /// <summary>
-        /// The users currently in the iiko
-        /// </summary>
-        private static readonly IReadOnlyList<IUser> _users = PluginContext.Operations.GetUsers();
-        /// <summary>
         /// Terminals group.
         /// </summary>
         private static readonly ITerminalsGroup _terminalsGroup = PluginContext.Operations.GetHostTerminalsGroup();
