@@ -1,6 +1,6 @@
 using LormeDor.Front.SevenRooms.Api.Models;
 using LormeDor.Front.SevenRooms.Cache.Models;
-using LormeDor.Front.SevenRooms.Heplers;
+using LormeDor.Front.SevenRooms.Helpers;
 using System;
 using System.Linq;
 

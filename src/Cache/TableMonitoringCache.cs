@@ -1,4 +1,4 @@
-using LormeDor.Front.SevenRooms.Heplers;
+using LormeDor.Front.SevenRooms.Helpers;
 using Get.Common.Cache;
 using System.Collections.Generic;
 using System.Linq;

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using static LormeDor.Front.SevenRooms.SevenRoomsPlugin;
 
-namespace LormeDor.Front.SevenRooms.Heplers
+namespace LormeDor.Front.SevenRooms.Helpers
 {
     /// <summary>
     /// In-memory copy of the "SiteReserveCache" collection, keyed by the site reserve Id; every
