@@ -74,10 +74,10 @@ namespace LormeDor.Front.SevenRooms
                 PluginContext.Notifications.OrderChanged
                     .Subscribe(orderChangesObserver));
 
-            var kithcenOrderChange = new KithcenOrderChangeObserver();
+            var kitchenOrderChangeObserver = new KitchenOrderChangeObserver();
             _subscriptions.Add(
                 PluginContext.Notifications.KitchenOrderChanged
-                    .Subscribe(kithcenOrderChange));
+                    .Subscribe(kitchenOrderChangeObserver));
 
             _subscriptions.Add(
                 PluginContext.Notifications.BeforeOrderBill

@@ -14,7 +14,7 @@ namespace LormeDor.Front.SevenRooms.Observers
     /// <summary>
     /// Reports each course whose cooking has started back to the site once per order and course.
     /// </summary>
-    internal class KithcenOrderChangeObserver : BaseObserver, IObserver<EntityChangedEventArgs<IKitchenOrder>>
+    internal class KitchenOrderChangeObserver : BaseObserver, IObserver<EntityChangedEventArgs<IKitchenOrder>>
     {
         private readonly string _source = "KitchenOrderChangeObserver";
 
