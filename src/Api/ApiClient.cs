@@ -357,9 +357,9 @@ namespace LormeDor.Front.SevenRooms.Api
 
             PluginLogger.LogRequestInfo(_source, response);
 
-            var resonse = JsonConvert.DeserializeObject<TokenResonse>(responseString);
-            _tokenExpirationDatetime = resonse.Data.TokenExpirationDatetime;
-            var token = resonse.Data.Token;
+            var tokenResponse = JsonConvert.DeserializeObject<TokenResponse>(responseString);
+            _tokenExpirationDatetime = tokenResponse.Data.TokenExpirationDatetime;
+            var token = tokenResponse.Data.Token;
 
             var headerKey = "Authorization";
             // The old value is removed first because adding a second Authorization header would

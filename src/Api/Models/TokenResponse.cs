@@ -7,7 +7,7 @@ namespace LormeDor.Front.SevenRooms.Api.Models
     /// <summary>
     /// Envelope of the token reply: status code, message and payload.
     /// </summary>
-    public class TokenResonse
+    public class TokenResponse
     {
         [JsonProperty("status")]
         public int Status { get; set; }
