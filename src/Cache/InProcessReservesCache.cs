@@ -50,24 +50,24 @@ namespace LormeDor.Front.SevenRooms.Cache
         /// Keeps the reserves whose ids ContainsKey does not report as in processing, preserving
         /// input order.
         /// </summary>
-        public static List<ReserveFromSite> GetWhithoutInProcessingReserves(List<ReserveFromSite> activeReservesFromSite)
+        public static List<ReserveFromSite> GetWithoutInProcessingReserves(List<ReserveFromSite> activeReservesFromSite)
         {
-            PluginLogger.GetInMethod(_source, nameof(GetWhithoutInProcessingReserves));
-            var reservesWhithoutInProcessing = new List<ReserveFromSite>();
+            PluginLogger.GetInMethod(_source, nameof(GetWithoutInProcessingReserves));
+            var reservesWithoutInProcessing = new List<ReserveFromSite>();
             foreach (var activeReserves in activeReservesFromSite)
             {
                 if (!ContainsKey(activeReserves.Id))
                 {
-                    reservesWhithoutInProcessing.Add(activeReserves);
+                    reservesWithoutInProcessing.Add(activeReserves);
                 }
             }
 
-            PluginLogger.OutFromMethod(_source, nameof(GetWhithoutInProcessingReserves));
-            return reservesWhithoutInProcessing;
+            PluginLogger.OutFromMethod(_source, nameof(GetWithoutInProcessingReserves));
+            return reservesWithoutInProcessing;
         }
 
         /// <summary>
-        /// Complement of GetWhithoutInProcessingReserves over the same input.
+        /// Complement of GetWithoutInProcessingReserves over the same input.
         /// </summary>
         public static List<ReserveFromSite> GetInProcessingReserves(List<ReserveFromSite> activeReservesFromSite)
         {
@@ -86,19 +86,19 @@ namespace LormeDor.Front.SevenRooms.Cache
             return inProcessingReserves;
         }
 
-        public static void RemoveBySevenRoomsResrveId(string processedResrveFromSiteId)
+        public static void RemoveBySevenRoomsReserveId(string processedReserveFromSiteId)
         {
-            if (!ContainsKey(processedResrveFromSiteId))
+            if (!ContainsKey(processedReserveFromSiteId))
                 return;
 
             // Removes only the first entry for this site id.
-            var iikoBanquetId = ProcessedReservesCache.GetAll().FirstOrDefault(c => c.Value.Key == processedResrveFromSiteId).Key;
+            var iikoBanquetId = ProcessedReservesCache.GetAll().FirstOrDefault(c => c.Value.Key == processedReserveFromSiteId).Key;
             ProcessedReservesCache.Remove(iikoBanquetId);
         }
 
-        public static bool ContainsKey(string processedResrveFromSiteId)
+        public static bool ContainsKey(string processedReserveFromSiteId)
         {
-            var resultKey = ProcessedReservesCache.GetAllEntities().FirstOrDefault(c => c.Key == processedResrveFromSiteId).Key;
+            var resultKey = ProcessedReservesCache.GetAllEntities().FirstOrDefault(c => c.Key == processedReserveFromSiteId).Key;
             return resultKey != null;
         }
     }

@@ -48,7 +48,7 @@ namespace LormeDor.Front.SevenRooms.Cache
 
             // If no item exists for the banquet, reserveId is null and the item is saved under a
             // null site reserve id.
-            var reserveId = GetSevemRoomsReserveIdByBanquetId(banquetId);
+            var reserveId = GetSevenRoomsReserveIdByBanquetId(banquetId);
             if (itemFromCache != null)
                 itemFromCache.IikoOrderId = orderId;
 
@@ -63,14 +63,14 @@ namespace LormeDor.Front.SevenRooms.Cache
         /// </summary>
         /// <param name="banquetId">Banquet id to select reserve.</param>
         /// <returns>Seven rooms reserve id.</returns>
-        public static string GetSevemRoomsReserveIdByBanquetId(Guid banquetId)
+        public static string GetSevenRoomsReserveIdByBanquetId(Guid banquetId)
         {
-            PluginLogger.GetInMethod(_source, nameof(GetSevemRoomsReserveIdByBanquetId));
+            PluginLogger.GetInMethod(_source, nameof(GetSevenRoomsReserveIdByBanquetId));
 
             // Returns null when no item matches the banquet id, rather than throwing.
             var reserveId = SiteReservesCacheHelper.Current.GetByBanquetId(banquetId)?.SiteReserveId;
 
-            PluginLogger.OutFromMethod(_source, nameof(GetSevemRoomsReserveIdByBanquetId));
+            PluginLogger.OutFromMethod(_source, nameof(GetSevenRoomsReserveIdByBanquetId));
             return reserveId;
         }
 

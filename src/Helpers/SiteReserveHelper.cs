@@ -133,7 +133,7 @@ namespace LormeDor.Front.SevenRooms.Helpers
         }
 
         /// <summary>
-        /// Table orders are tracked by order id in NotTrakingOrderCache, not by banquet id as in
+        /// Table orders are tracked by order id in NotTrackingOrderCache, not by banquet id as in
         /// UpdateReserve.
         /// </summary>
         public static void UpdateTableOrder(string siteReserveId, Guid orderId, SiteReserveStatuses siteReserveStatus, int orderNumber)
@@ -142,7 +142,7 @@ namespace LormeDor.Front.SevenRooms.Helpers
 
             if (StatusesGroupedByType.ForNotTrackReserveList.Any(x => x == siteReserveStatus))
             {
-                BanquetService.NotTrakingOrderCache.AddOrUpdate(orderId, siteReserveId);
+                BanquetService.NotTrackingOrderCache.AddOrUpdate(orderId, siteReserveId);
             }
 
             ApiClient.Current.UpdateReserve(siteReserveId, siteReserveStatus, orderNumber);

@@ -41,7 +41,7 @@ namespace LormeDor.Front.SevenRooms.Observers
 
                 if (PluginSettings.Current.SimpleMode)
                 {
-                    var reserveId = CheckoOrderInSimpleMode(banquet);
+                    var reserveId = CheckOrderInSimpleMode(banquet);
 
                     UpdateBasketOnSite(banquet, reserveId);
 
@@ -72,7 +72,7 @@ namespace LormeDor.Front.SevenRooms.Observers
             }
         }
 
-        private string CheckoOrderInSimpleMode(IReserve banquet)
+        private string CheckOrderInSimpleMode(IReserve banquet)
         {
             // Only the first table of the banquet is used as the monitoring key; a banquet with no
             // tables throws here and the exception handler in OnNext catches it.
@@ -258,7 +258,7 @@ namespace LormeDor.Front.SevenRooms.Observers
                     SevenRoomsPlugin.ReservesFromSevenRooms.Remove(reserveId);
 
                     // Removes the monitoring entry keyed by the first table, matching the key used
-                    // in CheckoOrderInSimpleMode.
+                    // in CheckOrderInSimpleMode.
                     Cache.TableMonitoringCache.Remove(banquet.Tables.First().Number.ToString());
                 }
             }

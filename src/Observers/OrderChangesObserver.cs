@@ -250,7 +250,7 @@ namespace LormeDor.Front.SevenRooms.Observers
                 PluginContext.Log.Info("[" + _source + "] [266] - Reserve not found on the site. Id reserve: " + reserveId);
                 // A reservation gone from the site is moved to the not-tracking cache and removed
                 // from every tracking cache, so later events stop contacting it.
-                BanquetService.NotTrakingOrderCache.AddOrUpdate(order.Id, reserveId);
+                BanquetService.NotTrackingOrderCache.AddOrUpdate(order.Id, reserveId);
                 BanquetService.TableOrderCache.Remove(order.Id);
                 CourseSenderCache.Remove(order.Id);
                 SevenRoomsPlugin.ReservesFromSevenRooms.Remove(reserveId);
@@ -273,7 +273,7 @@ namespace LormeDor.Front.SevenRooms.Observers
 
             if (order.Status == OrderStatus.Deleted) // Order canceled
             {
-                BanquetService.NotTrakingOrderCache.AddOrUpdate(order.Id, reserveId);
+                BanquetService.NotTrackingOrderCache.AddOrUpdate(order.Id, reserveId);
                 ApiClient.Current.CancelReserve(reserveId);
                 BanquetService.TableOrderCache.Remove(order.Id);
                 CourseSenderCache.Remove(order.Id);

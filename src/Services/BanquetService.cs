@@ -57,7 +57,7 @@ namespace LormeDor.Front.SevenRooms.Services
         /// <summary>
         /// The caching svc to track not exist orders
         /// </summary>
-        public static LiteDatabaseCollection<Guid, string> NotTrakingOrderCache =
+        public static LiteDatabaseCollection<Guid, string> NotTrackingOrderCache =
             SevenRoomsPlugin.Db.CreateNewCollection<Guid, string>("NotTrakingOrderCache");
         /// <summary>
         /// Terminals group.

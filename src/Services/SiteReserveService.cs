@@ -127,7 +127,7 @@ namespace LormeDor.Front.SevenRooms.Services
                     }
                     else
                     {
-                        CheckResereves(reservesFromSite);
+                        CheckReserves(reservesFromSite);
                     }
 
                     // Stamped with the time before the request, and only after all checks succeed;
@@ -215,7 +215,7 @@ namespace LormeDor.Front.SevenRooms.Services
             }
         }
 
-        private void CheckResereves(List<ReserveFromSite> reservesFromSite)
+        private void CheckReserves(List<ReserveFromSite> reservesFromSite)
         {
             if (PluginSettings.Current.CreateReserveOnOrder)
             {
@@ -227,7 +227,7 @@ namespace LormeDor.Front.SevenRooms.Services
 
                 // Skips reserves another pass is still working on, so one reserve never produces
                 // two orders.
-                var nonProcessingReserves = InProcessReservesCache.GetWhithoutInProcessingReserves(activeReserves);
+                var nonProcessingReserves = InProcessReservesCache.GetWithoutInProcessingReserves(activeReserves);
 
                 var hasNonProcessingReserves = nonProcessingReserves?.Count > 0;
                 // The null-conditional makes a null list count as "none"; the log line below
@@ -293,7 +293,7 @@ namespace LormeDor.Front.SevenRooms.Services
                         InProcessReservesCache.AddReserveBySevenRoomsReserveId(reserve.Id);
 
                     if (ProcessSingleActiveReserve(reserve))
-                        InProcessReservesCache.RemoveBySevenRoomsResrveId(reserve.Id);
+                        InProcessReservesCache.RemoveBySevenRoomsReserveId(reserve.Id);
                 }
                 PluginLogger.LogInfo(_source, $"{processingLabel} active reserves done.");
             }
