@@ -22,16 +22,13 @@ namespace LormeDor.Front.SevenRooms.Cache
         public static readonly LiteDatabaseCollection<Guid, CourseCacheItem> CourseCache = 
             SevenRoomsPlugin.Db.CreateNewCollection<Guid, CourseCacheItem>(nameof(CourseCache));
 
-        /// <summary>
-        /// The cache is keyed by order id, so the passed id is looked up as an order id.
-        /// </summary>
-        public static CourseCacheItem GetByCookingOrderItemId(Guid Id)
+        public static CourseCacheItem GetByOrderId(Guid orderId)
         {
-            PluginLogger.GetInMethod(_source, nameof(GetByCookingOrderItemId));
+            PluginLogger.GetInMethod(_source, nameof(GetByOrderId));
 
-            CourseCache.TryGetById(Id, out var response);
+            CourseCache.TryGetById(orderId, out var response);
 
-            PluginLogger.OutFromMethod(_source, nameof(GetByCookingOrderItemId));
+            PluginLogger.OutFromMethod(_source, nameof(GetByOrderId));
             return response;
         }
 
@@ -65,13 +62,13 @@ namespace LormeDor.Front.SevenRooms.Cache
 
                 // Reads the list again from all entities by OrderId instead of reusing the entry
                 // already fetched; both come from the same order.
-                var courseSendersubates = CourseCache
+                var courseSenders = CourseCache
                    .GetAllEntities()
                    .FirstOrDefault(c => c.OrderId == orderId)
                    .CourseSenders;
-                courseSendersubates.Add(item);
-                var courseSendersubatesCacheItem = new CourseCacheItem { OrderId = orderId, CourseSenders = courseSendersubates };
-                CourseCache.AddOrUpdate(orderId, courseSendersubatesCacheItem);
+                courseSenders.Add(item);
+                var updatedCacheItem = new CourseCacheItem { OrderId = orderId, CourseSenders = courseSenders };
+                CourseCache.AddOrUpdate(orderId, updatedCacheItem);
                 PluginLogger.OutFromMethod(_source, nameof(AddOrUpdateCourse));
                 PluginLogger.VerboseLogInfo(_source, $"CourseCacheItem '{item}' update in cache.");
                 return;

@@ -13,7 +13,8 @@ namespace LormeDor.Front.SevenRooms.Cache
         private static readonly string _source = nameof(ProcessedReservesCache);
 
         /// <summary>
-        /// Keyed by banquet id; the value holds the site reserve id and the time it was recorded.
+        /// Keyed by a Guid of its own; the value holds the site reserve id and the time it was
+        /// recorded.
         /// </summary>
         public static readonly LiteDatabaseCollection<Guid, KeyValuePair<string, DateTime>> ProcessedReservesCache =
             SevenRoomsPlugin.Db.CreateNewCollection<Guid, KeyValuePair<string, DateTime>>("processedReservesCache");
@@ -21,8 +22,8 @@ namespace LormeDor.Front.SevenRooms.Cache
         public static void AddReserveBySevenRoomsReserveId(string reserveIdFromSiteId)
         {
             // With no entry for this site id, a new key is made, so each reserve keeps its own entry.
-            var res = ProcessedReservesCache.GetAll().FirstOrDefault(c => c.Value.Key == reserveIdFromSiteId).Key;
-            ProcessedReservesCache.AddOrUpdate(res == Guid.Empty ? Guid.NewGuid() : res, new KeyValuePair<string, DateTime>(reserveIdFromSiteId, DateTime.Now));
+            var key = ProcessedReservesCache.GetAll().FirstOrDefault(c => c.Value.Key == reserveIdFromSiteId).Key;
+            ProcessedReservesCache.AddOrUpdate(key == Guid.Empty ? Guid.NewGuid() : key, new KeyValuePair<string, DateTime>(reserveIdFromSiteId, DateTime.Now));
             PluginLogger.VerboseLogInfo(_source, $"Reserve id from site '{reserveIdFromSiteId}' added to processed reserves cache file.");
         }
 
@@ -92,8 +93,8 @@ namespace LormeDor.Front.SevenRooms.Cache
                 return;
 
             // Removes only the first entry for this site id.
-            var iikoBanquetId = ProcessedReservesCache.GetAll().FirstOrDefault(c => c.Value.Key == processedReserveFromSiteId).Key;
-            ProcessedReservesCache.Remove(iikoBanquetId);
+            var key = ProcessedReservesCache.GetAll().FirstOrDefault(c => c.Value.Key == processedReserveFromSiteId).Key;
+            ProcessedReservesCache.Remove(key);
         }
 
         public static bool ContainsKey(string processedReserveFromSiteId)

@@ -11,22 +11,22 @@ namespace LormeDor.Front.SevenRooms.Cache
         /// time per terminal.
         /// </summary>
         private static readonly Guid _terminalId = PluginContext.Operations.GetHostTerminal().Id;
-        public static LiteDatabaseCollection<Guid, DateTime?> ReserveFromSiteCache =
+        public static LiteDatabaseCollection<Guid, DateTime?> LastUpdateTimes =
             SevenRoomsPlugin.Db.CreateNewCollection<Guid, DateTime?>(nameof(LastUpdateCache));
 
         public static bool TryGet(out DateTime? lastUpdate)
         {
-            return ReserveFromSiteCache.TryGetById(_terminalId, out lastUpdate);
+            return LastUpdateTimes.TryGetById(_terminalId, out lastUpdate);
         }
 
         public static void AddOrUpdate(DateTime dateTime)
         {
-            ReserveFromSiteCache.AddOrUpdate(_terminalId, dateTime);
+            LastUpdateTimes.AddOrUpdate(_terminalId, dateTime);
         }
 
         public static void RemoveAll()
         {
-            ReserveFromSiteCache.RemoveAll();
+            LastUpdateTimes.RemoveAll();
         }
     }
 }
