@@ -109,8 +109,8 @@ namespace LormeDor.Front.SevenRooms
         /// </summary>
         private void SetUpReserveStatusesSettings()
         {
-            var front = ConfigurationManager.AppSettings["CreateBanquetIfReserveStatus"];
-            StatusesGroupedByType.Active = ParseStringToStatuses(front);
+            var active = ConfigurationManager.AppSettings["CreateBanquetIfReserveStatus"];
+            StatusesGroupedByType.Active = ParseStringToStatuses(active);
 
             var started = ConfigurationManager.AppSettings["StartBanquetIfReserveStatus"];
             StatusesGroupedByType.Started = ParseStringToStatuses(started);
@@ -122,16 +122,16 @@ namespace LormeDor.Front.SevenRooms
         /// </summary>
         private List<SiteReserveStatuses> ParseStringToStatuses(string strStatuses)
         {
-            var statussesStrings = strStatuses.Replace(" ", "").Split(',');
-            var statusses = new List<SiteReserveStatuses>();
-            foreach (var status in statussesStrings)
+            var statusStrings = strStatuses.Replace(" ", "").Split(',');
+            var statuses = new List<SiteReserveStatuses>();
+            foreach (var status in statusStrings)
             {
                 var parsedStatus = Enum.Parse(typeof
                   (SiteReserveStatuses), status, true);
 
-                statusses.Add((SiteReserveStatuses)parsedStatus);
+                statuses.Add((SiteReserveStatuses)parsedStatus);
             }
-            return statusses;
+            return statuses;
         }
 
         #endregion

@@ -162,10 +162,10 @@ namespace LormeDor.Front.SevenRooms
             {
                 if (PluginSettings.Current.SimpleMode)
                 {
-                    var kvRpair = ReservesFromSevenRooms.FirstOrDefault(x => x.Value == tuple.Item1.Id);
-                    if (!string.IsNullOrEmpty(kvRpair.Key))
+                    var reservePair = ReservesFromSevenRooms.FirstOrDefault(x => x.Value == tuple.Item1.Id);
+                    if (!string.IsNullOrEmpty(reservePair.Key))
                     {
-                        ApiClient.Current.UpdateCourse(kvRpair.Key, "CHECK_DROPPED");
+                        ApiClient.Current.UpdateCourse(reservePair.Key, "CHECK_DROPPED");
                     }
                 }
                 else if (PluginSettings.Current.CreateReserveOnOrder && BanquetService.TableOrderCache.TryGetById(tuple.Item1.Id, out var sevenRoomsReserveId))

@@ -270,12 +270,12 @@ namespace LormeDor.Front.SevenRooms.Api
 
             // JSON body, sent without the RestrictSendingRequestsCount check that the other write
             // methods make.
-            var multipartContent = new StringContent(objectAsString);
-            multipartContent.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+            var jsonContent = new StringContent(objectAsString);
+            jsonContent.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 
             var venueId = PluginSettings.Current.VenueId;
             var posId = PluginSettings.Current.PosId;
-            var response = SendRequest(HttpMethod.Post, $"venues/{venueId}/webhooks/{posId}/basket/updates", multipartContent);
+            var response = SendRequest(HttpMethod.Post, $"venues/{venueId}/webhooks/{posId}/basket/updates", jsonContent);
             if (response.StatusCode != HttpStatusCode.OK)
                 ThrowWebException("Unable to update basket", response, objectAsString);
 

@@ -26,14 +26,14 @@ namespace LormeDor.Front.SevenRooms.Exceptions
             // without both markers the generic text stays.
             if (ex is WebException)
             {
-                const string cur = "\"msg\": \"";
-                var pos = ex.Message.IndexOf(cur);
+                const string msgMarker = "\"msg\": \"";
+                var pos = ex.Message.IndexOf(msgMarker);
                 
                 if (pos != -1)
                 {
-                    pos += cur.Length;
-                    var pos2 = ex.Message.IndexOf("\"}", pos);
-                    userMessage = pos2 != -1 ?  ex.Message.Substring(pos, pos2 - pos) : userMessage;
+                    pos += msgMarker.Length;
+                    var msgEnd = ex.Message.IndexOf("\"}", pos);
+                    userMessage = msgEnd != -1 ?  ex.Message.Substring(pos, msgEnd - pos) : userMessage;
                 }
             }
 

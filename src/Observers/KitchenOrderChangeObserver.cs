@@ -38,15 +38,15 @@ namespace LormeDor.Front.SevenRooms.Observers
                 var kitchenOrder = value.Entity;
                 // No match yields a default pair with a null Key, which the check below treats as
                 // "not found".
-                var reservesFromSeven = SevenRoomsPlugin.ReservesFromSevenRooms
+                var reservePair = SevenRoomsPlugin.ReservesFromSevenRooms
                     .FirstOrDefault(a => a.Value == kitchenOrder.BaseOrderId);
                 // In simple mode a mapped order is sent at once; otherwise it falls through to the
                 // other lookups.
                 if (PluginSettings.Current.SimpleMode)
                 {
-                    if (kitchenOrder != null && !string.IsNullOrEmpty(reservesFromSeven.Key))
+                    if (kitchenOrder != null && !string.IsNullOrEmpty(reservePair.Key))
                     {
-                        UpdateCourse(kitchenOrder, reservesFromSeven.Key);
+                        UpdateCourse(kitchenOrder, reservePair.Key);
                         return;
                     }
                 }
@@ -73,11 +73,11 @@ namespace LormeDor.Front.SevenRooms.Observers
                 if (!SiteReserveCache.ContainsByBanquetId(banquetReserve.Id))
                     return;
 
-                var banquetId = SiteReserveCache.GetByBanquetId(banquetReserve.Id).SiteReserveId;
+                var siteReserveId = SiteReserveCache.GetByBanquetId(banquetReserve.Id).SiteReserveId;
                 if (siteReserveCacheItem?.IikoBanquetId == null)
                     return;
 
-                UpdateCourse(kitchenOrder, banquetId);
+                UpdateCourse(kitchenOrder, siteReserveId);
             }
             catch (Exception exp)
             {

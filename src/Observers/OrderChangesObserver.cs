@@ -218,13 +218,13 @@ namespace LormeDor.Front.SevenRooms.Observers
                 return;
             }
 
-            var items = SiteReserveCache.GetByOrderId(order.Id);
-            if (items == null)
+            var reserveCacheItem = SiteReserveCache.GetByOrderId(order.Id);
+            if (reserveCacheItem == null)
             {
                 return;
             }
 
-            var banquet = PluginContext.Operations.GetReserveById(items.IikoBanquetId);
+            var banquet = PluginContext.Operations.GetReserveById(reserveCacheItem.IikoBanquetId);
             var banquetBasket = SiteReserveHelper.GetBasket(banquet);
             if (banquetBasket == null)
             {

@@ -438,10 +438,10 @@ namespace LormeDor.Front.SevenRooms.Services
             // Reports a change when any order table number is missing from the site reserve's
             // table list; extra site tables alone do not count.
             var orderTablesNumber = banquet.Order.Tables.Select(x => x.Number.ToString()).ToList();
-            var resevefromSite = SiteReserveCache.GetByBanquetId(banquet.Id);
+            var reserveCacheItem = SiteReserveCache.GetByBanquetId(banquet.Id);
             // Banquets with no cached site reserve are treated as unchanged.
-            if (resevefromSite == null) return false;
-            var siteReserveId = resevefromSite.SiteReserveId;
+            if (reserveCacheItem == null) return false;
+            var siteReserveId = reserveCacheItem.SiteReserveId;
             var siteReserve = ApiClient.Current.GetReserve(siteReserveId);
             if (!orderTablesNumber.All(orderTable => siteReserve.TableNumbers.Any(reserveTable => reserveTable == orderTable)))
             {
@@ -466,8 +466,8 @@ namespace LormeDor.Front.SevenRooms.Services
             if (estimatedStartTime.AddMinutes(duration) < DateTime.Now) return;
             // The expression reduces to duration itself, since both TimeOfDay terms cancel; the
             // only effect is the 15-minute floor, e.g. 10 becomes 15 and 120 stays 120.
-            var tryParse = Convert.ToInt32(estimatedStartTime.TimeOfDay.TotalMinutes + duration - estimatedStartTime.TimeOfDay.TotalMinutes);
-            duration = tryParse < 15 ? 15 : tryParse;
+            var correctedDuration = Convert.ToInt32(estimatedStartTime.TimeOfDay.TotalMinutes + duration - estimatedStartTime.TimeOfDay.TotalMinutes);
+            duration = correctedDuration < 15 ? 15 : correctedDuration;
         }
 
         /// <summary>
