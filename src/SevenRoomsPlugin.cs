@@ -179,7 +179,7 @@ namespace LormeDor.Front.SevenRooms
                         return;
                     // Resolved through the banquet so a reserve without a cached banquet entry is
                     // skipped.
-                    var banquet = PluginContext.Operations.GetReserveById((Guid)reserveCacheItem.IikoBanquetId);
+                    var banquet = PluginContext.Operations.GetReserveById(reserveCacheItem.IikoBanquetId);
                     if (!SiteReserveCache.ContainsByBanquetId(banquet.Id))
                         return;
                     var siteReserveId = SiteReserveCache.GetByBanquetId(banquet.Id).SiteReserveId;
