@@ -38,9 +38,9 @@ namespace LormeDor.Front.SevenRooms.Cache
         public static bool IsEmpty(Guid orderId)
         {
             PluginLogger.GetInMethod(_source, nameof(IsEmpty));
-            CourseCache.TryGetById(orderId, out var courseSenders);
+            CourseCache.TryGetById(orderId, out var courseCacheItem);
             PluginLogger.OutFromMethod(_source, nameof(IsEmpty));
-            return courseSenders?.CourseSenders == null;
+            return courseCacheItem?.CourseSenders == null;
         }
 
         public static void AddOrUpdateCourse(Guid orderId, CourseSender item)

@@ -55,11 +55,11 @@ namespace LormeDor.Front.SevenRooms.Cache
         {
             PluginLogger.GetInMethod(_source, nameof(GetWithoutInProcessingReserves));
             var reservesWithoutInProcessing = new List<ReserveFromSite>();
-            foreach (var activeReserves in activeReservesFromSite)
+            foreach (var activeReserve in activeReservesFromSite)
             {
-                if (!ContainsKey(activeReserves.Id))
+                if (!ContainsKey(activeReserve.Id))
                 {
-                    reservesWithoutInProcessing.Add(activeReserves);
+                    reservesWithoutInProcessing.Add(activeReserve);
                 }
             }
 
@@ -75,11 +75,11 @@ namespace LormeDor.Front.SevenRooms.Cache
             PluginLogger.GetInMethod(_source, nameof(GetInProcessingReserves));
 
             var inProcessingReserves = new List<ReserveFromSite>();
-            foreach (var activeReserves in activeReservesFromSite)
+            foreach (var activeReserve in activeReservesFromSite)
             {
-                if (ContainsKey(activeReserves.Id))
+                if (ContainsKey(activeReserve.Id))
                 {
-                    inProcessingReserves.Add(activeReserves);
+                    inProcessingReserves.Add(activeReserve);
                 }
             }
 

@@ -90,15 +90,15 @@ namespace LormeDor.Front.SevenRooms.Helpers
         /// <summary>
         /// An empty or null site reserve id returns null without logging the method exit.
         /// </summary>
-        public static Basket GetBasket(IOrder order, string reserveFromSite)
+        public static Basket GetBasket(IOrder order, string siteReserveId)
         {
             PluginLogger.GetInMethod(_source, nameof(GetBasket));
-            if (string.IsNullOrEmpty(reserveFromSite))
+            if (string.IsNullOrEmpty(siteReserveId))
             {
                 return null;
             }
 
-            var siteReserveStatus = MapSiteReserveStatus(order, reserveFromSite);
+            var siteReserveStatus = MapSiteReserveStatus(order, siteReserveId);
 
             var basket = new Basket(order) { Status = siteReserveStatus };
 
