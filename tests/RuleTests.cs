@@ -130,8 +130,9 @@ namespace LormeDor.Front.SevenRooms.Tests
             Assert.Same(_f.Host.TerminalsGroup.DefaultTable, BanquetService.GetIikoTables(Reserve("Main Hall")).Single());
             Assert.Equal("Section 'Terrace' doesn't exist in Iiko.", Assert.Throws<UserException>(() => BanquetService.GetIikoTables(Reserve("Terrace", "1"))).Message);
             Assert.Equal("Table '31' doesn't exist in Iiko section 'Main Hall'.", Assert.Throws<UserException>(() => BanquetService.GetIikoTables(Reserve("Main Hall", "31"))).Message);
-            // Asked again, the missing table is left out.
+            // Asked again, the missing table is left out, but alone it still fails.
             Assert.Equal(new[] { 4 }, BanquetService.GetIikoTables(Reserve("Main Hall", "31", "4")).Select(t => t.Number));
+            Assert.Equal("Table '31' doesn't exist in Iiko section 'Main Hall'.", Assert.Throws<UserException>(() => BanquetService.GetIikoTables(Reserve("Main Hall", "31"))).Message);
             Assert.Equal("Unable to find table 'Bar' by name or number in section 'Main Hall'.", Assert.Throws<UserException>(() => BanquetService.GetIikoTables(Reserve("Main Hall", "Bar"))).Message);
         }
 

@@ -520,7 +520,7 @@ namespace LormeDor.Front.SevenRooms.Services
 
                 var iikoTable = iikoTables.FirstOrDefault(t => t.Number == tableNumberInt);
                 // Once a missing table number is cached, later lookups for it skip the exception
-                // and the table.
+                // and the table, while another table of the reserve exists.
                 if (iikoTable == null && _cacheTables.Contains(siteTableNumber) == false)
                 {
                     _cacheTables.Add(siteTableNumber);
@@ -531,6 +531,14 @@ namespace LormeDor.Front.SevenRooms.Services
 
                 if (iikoTable != null)
                     resultTables.Add(iikoTable);
+            }
+
+            // A reserve with none of its tables left fails as on its first sync.
+            if (resultTables.Count == 0)
+            {
+                var message = $"Table '{string.Join("', '", reserveFromSite.TableNumbers)}' doesn't exist in Iiko section '{section.Name}'.";
+                PluginLogger.OutFromMethod(_source, "ProcessTables");
+                throw new UserException(message);
             }
             PluginLogger.OutFromMethod(_source, "ProcessTables");
         }
